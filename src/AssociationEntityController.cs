@@ -2,7 +2,7 @@ using Belvidex.Adapters.Platform.Core;
 using Belvidex.Adapters.Platform.Core.Metadata;
 using Belvidex.Applications.Brileren.Api.Model;
 using Belvidex.Applications.Brileren.Shared.Certification;
-using Belvidex.Components.Common.Validation;
+using ValidatorResults = Belvidex.Components.Common.Validation.ValidatorResults;
 using Belvidex.Components.Crm.BusinessObjects;
 using Belvidex.Components.Crm.BusinessObjects.Education;
 using Belvidex.Components.Crm.BusinessObjects.Model;

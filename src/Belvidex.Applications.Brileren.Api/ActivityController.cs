@@ -2,7 +2,6 @@ using Belvidex.Applications.Crm.Shared.Events;
 using Belvidex.Applications.Brileren.Api.Model;
 using Belvidex.Applications.Brileren.Shared.Education;
 using Belvidex.Components.Crm.BusinessObjects;
-using Belvidex.Components.Brileren.BusinessObjects.Application;
 using Belvidex.Components.Brileren.BusinessObjects.Education;
 using System;
 using System.Linq;

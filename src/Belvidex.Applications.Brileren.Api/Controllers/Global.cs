@@ -1,12 +1,11 @@
 using Belvidex.Adapters.Platform.Core;
 using Belvidex.Adapters.Platform.Core.CacheReader;
-using Belvidex.Adapters.Platform.Core.IoC;
 using Belvidex.Components.Crm.BusinessObjects;
-using Belvidex.Components.Crm.BusinessObjects.Abstract;
 using Belvidex.Components.Crm.BusinessObjects.Administration;
 using Belvidex.Components.Crm.BusinessObjects.Logging;
 using Belvidex.Components.Crm.Integration;
 using Belvidex.Components.Brileren.BusinessObjects;
+using Belvidex.Components.Brileren.BusinessObjects.Administration;
 using Belvidex.Components.Brileren.BusinessObjects.Integration;
 using Newtonsoft.Json;
 using System;
@@ -189,7 +188,7 @@ namespace Belvidex.Applications.Brileren.Api
         }
 
         #region Web API Validate Security Key
-        public static ApiService ValidateSecurityKey(string message)
+        public static ApiService ValidateSecurityKey(string message = "The supplied securityKey is invalid")
         {
             var decryptedSecurityToken = string.Empty;
             var path = "/";

@@ -83,6 +83,10 @@ namespace Belvidex.Applications.Brileren.Api.Controllers
 
         MicrocredentialTypeBusinessObject microcredentialTypeBO = null;
         CertificationBusinessObject[] certifications = null;
+        QueryWrapper certificationQuery = new QueryWrapper(CertificationBusinessObject.EntityLogicalName, DataRequestExecutionOption.None);
+        certificationQuery.AppendFilter("belvidex_contactid", contactId);
+        certificationQuery.AppendOrder("belvidex_expirationdate");
+        certifications = certificationQuery.Execute<CertificationBusinessObject>();
 
         if (!string.IsNullOrEmpty(specialtyCredentialType))
         {

@@ -11,10 +11,8 @@ using System.Xml.Serialization;
 using Belvidex.Adapters.Platform.Core;
 using Belvidex.Adapters.Platform.Core.Metadata;
 using Belvidex.Components.Crm.BusinessObjects;
-using Belvidex.Components.Crm.BusinessObjects.Abstract;
 using Belvidex.Components.Crm.BusinessObjects.Logging;
 using Belvidex.Components.Brileren.BusinessObjects.Examination;
-using Belvidex.Components.Brileren.BusinessObjects.Examination.Model;
 using Belvidex.Components.Brileren.Integration.Examination.Model;
 
 namespace Belvidex.Applications.Brileren.Api.Prometric

@@ -5,7 +5,6 @@ using Belvidex.Adapters.Platform.Core;
 using Belvidex.Components.Crm.BusinessObjects;
 using Belvidex.Components.Crm.BusinessObjects.Education;
 using Belvidex.Components.Crm.BusinessObjects.Geography;
-using Belvidex.Components.Crm.BusinessObjects.Geography.Model;
 
 using Belvidex.Components.Brileren.BusinessObjects.Education;
 using Belvidex.Components.Brileren.BusinessObjects.Education.Model;

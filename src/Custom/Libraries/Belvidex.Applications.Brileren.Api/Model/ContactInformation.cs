@@ -5,7 +5,6 @@ using Belvidex.Components.Crm.BusinessObjects.Customer;
 using Belvidex.Components.Crm.BusinessObjects.Geography;
 
 using Belvidex.Components.Brileren.BusinessObjects.Customer;
-using Belvidex.Components.Brileren.BusinessObjects.Customer.Model;
 
 namespace Belvidex.Applications.Brileren.Api.Model
 {

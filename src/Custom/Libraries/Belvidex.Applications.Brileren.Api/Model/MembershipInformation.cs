@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Belvidex.Adapters.Platform.Core;
-using Belvidex.Components.Crm.BusinessObjects.Metadata;
 using Belvidex.Components.Crm.Web.Authentication;
 using Belvidex.Components.Crm.BusinessObjects;
 using Belvidex.Components.Brileren.BusinessObjects.Customer;

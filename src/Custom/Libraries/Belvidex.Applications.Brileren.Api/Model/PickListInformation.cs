@@ -8,10 +8,8 @@ using Belvidex.Components.Brileren.BusinessObjects;
 using Belvidex.Components.Brileren.BusinessObjects.Customer;
 using Belvidex.Components.Brileren.BusinessObjects.Education;
 using Belvidex.Components.Brileren.BusinessObjects.Education.Model;
-using Belvidex.Components.Brileren.BusinessObjects.Customer.Model;
 using Belvidex.Components.Crm.BusinessObjects;
 using Belvidex.Components.Brileren.BusinessObjects.Microcredential;
-using Belvidex.Components.Brileren.Integration.Managers;
 
 using Belvidex.Applications.Brileren.Api.Controllers;
 

@@ -1,7 +1,6 @@
 using System;
 
 using Belvidex.Components.Brileren.BusinessObjects.Microcredential;
-using Belvidex.Components.Brileren.BusinessObjects.Microcredential.Model;
 
 namespace Belvidex.Applications.Brileren.Api.Model
 {

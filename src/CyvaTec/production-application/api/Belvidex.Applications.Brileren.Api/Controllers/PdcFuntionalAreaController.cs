@@ -1,13 +1,9 @@
 using Newtonsoft.Json;
 using System.Net.Http;
 using System.Web.Http;
-using System.Web.Http.Cors;
 using Belvidex.Applications.Brileren.Api.Model;
 using Belvidex.Components.Crm.BusinessObjects.ContentManagement;
-using Belvidex.Components.Crm.BusinessObjects.ContentManagement.Arguments;
-using Belvidex.Components.Crm.Search.BusinessObjects;
 using Belvidex.Components.Brileren.Integration;
-using Belvidex.Components.Brileren.Search.BusinessObjects;
 
 namespace Belvidex.Applications.Brileren.Api.Controllers
 {

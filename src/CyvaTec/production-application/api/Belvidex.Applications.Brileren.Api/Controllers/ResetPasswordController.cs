@@ -5,7 +5,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Web;
 using System.Web.Http;
-using System.Web.Http.Cors;
 using System.Web.Security;
 using Belvidex.Applications.Brileren.Api.Model;
 using Belvidex.Components.Crm.BusinessObjects;
@@ -14,7 +13,6 @@ using Belvidex.Components.Crm.BusinessObjects.Administration.Model;
 using Belvidex.Components.Crm.BusinessObjects.ContentManagement;
 using Belvidex.Components.Crm.Web.Authentication;
 using Belvidex.Components.Brileren.BusinessObjects.Administration;
-using Belvidex.Components.Brileren.Search.BusinessObjects;
 
 namespace Belvidex.Applications.Brileren.Api.Controllers
 {
