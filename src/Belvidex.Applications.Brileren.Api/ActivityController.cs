@@ -49,7 +49,7 @@ namespace Belvidex.Applications.Brileren.Api.Controllers
 			int? pageSize = 10,
 			int? pageIndex = 0,
 			string sortAttribute = "ActivityName",
-			SortDirection? sortDirection = SortDirection.Ascending)
+			SortDirection? sortDirection = null)
 		{
 			Security.ValidateSecurityKey();
 
@@ -108,7 +108,7 @@ namespace Belvidex.Applications.Brileren.Api.Controllers
 			int? pageSize = 10,
 			int? pageIndex = 0,
 			string sortAttribute = "ActivityName",
-			SortDirection? sortDirection = SortDirection.Ascending)
+			SortDirection? sortDirection = null)
 		{
 			Security.ValidateSecurityKey();
 

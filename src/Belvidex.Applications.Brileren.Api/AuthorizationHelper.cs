@@ -108,9 +108,9 @@ namespace Belvidex.Applications.Brileren.Api.Controllers
 			}
 
             //If the token is still not found, check the request headers.
-            if (request != null && request.Headers.Any(h => h.Key == "token"))
+            if (request != null && request.Headers.Any(h => string.Equals(h.Key, "token", StringComparison.OrdinalIgnoreCase)))
             {
-                var kvp = request.Headers.First(h => h.Key == "token");
+                var kvp = request.Headers.First(h => string.Equals(h.Key, "token", StringComparison.OrdinalIgnoreCase));
                 token = kvp.Value != null && kvp.Value.Any() ? kvp.Value.First() : null;
                 if (token != null)
                 {

@@ -1,0 +1,1 @@
+<%@ Application Inherits="Belvidex.Applications.Brileren.Api.Global" Language="C#" %>

@@ -1,0 +1,1 @@
+<%@ WebService Class="Belvidex.Applications.Brileren.Api.Prometric.Appointment" Language="C#" %>
