@@ -124,7 +124,8 @@ namespace Belvidex.Components.Crm.Web.Authentication
                 Body = "Dear " + UserEntity.FriendlyName + ",\n\nA password reset was requested for your account " + UserEntity.UserName
                        + ". Follow this link to choose a new password:\n" + UserEntity.CrmEntity["belvidex_passwordreseturl"].PropertyDisplayValue + "\n"
             };
-            using (var client = new SmtpClient())
+            // Mono's SmtpClient reads only the network settings from the configuration: hand on the delivery method too.
+            using (var client = new SmtpClient { DeliveryMethod = settings.DeliveryMethod, PickupDirectoryLocation = settings.SpecifiedPickupDirectory.PickupDirectoryLocation })
             {
                 client.Send(message);
             }

@@ -147,14 +147,14 @@ namespace Belvidex.Components.Brileren.BusinessObjects.Education
         public bool? brileren_shrmmemberpdc { get { return GetValue<bool?>(); } set { SetValue(value); } }
 
         /// <summary>
-        /// The contact's active PDCs whose date falls within the cycle.
+        /// The contact's active PDCs that started and ended within the cycle.
         /// </summary>
         public static List<ContinuingEducationActivityBusinessObject> GetPdcsWithinCycle(Guid contactId, DateTime cycleStart, DateTime cycleEnd)
         {
             var query = new QueryWrapper(EntityLogicalName);
             query.AppendFilter("belvidex_contactid", contactId);
             query.AppendFilter("statecode", "Active");
-            query.AppendFilter("belvidex_date", cycleStart, ConditionOperator.GreaterEqual);
+            query.AppendFilter("brileren_activitystartdate", cycleStart, ConditionOperator.GreaterEqual);
             query.AppendFilter("belvidex_date", cycleEnd, ConditionOperator.LessEqual);
             query.AppendOrder("belvidex_date");
             return query.Execute<ContinuingEducationActivityBusinessObject>().ToList();
