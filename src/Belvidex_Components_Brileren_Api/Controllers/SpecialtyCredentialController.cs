@@ -134,7 +134,7 @@ namespace Belvidex.Applications.Brileren.Api.Controllers
         else
         {
           LinkWrapper contactLookup = new LinkWrapper("brileren_microcredential", "brileren_contact", "contact", "contactid");
-          contactLookup.AppendFilter("brileren_ssouid", contactId);
+          contactLookup.AppendFilter("contactid", contactId);
           microcredential.AppendLink(contactLookup);
         }
         microcredential.AppendOrder("brileren_enddate", OrderType.Descending);
