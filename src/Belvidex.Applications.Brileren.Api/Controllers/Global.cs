@@ -55,7 +55,7 @@ namespace Belvidex.Applications.Brileren.Api
 
         public IDictionary<string, System.Web.Http.Controllers.HttpControllerDescriptor> GetControllerMapping()
         {
-            return _controllers.Value;
+            return _controllers.Value.Where(p => p.Key.StartsWith("Controllers.")).ToDictionary(p => p.Key.Substring("Controllers.".Length), p => p.Value, StringComparer.OrdinalIgnoreCase);
         }
 
         private Dictionary<string, System.Web.Http.Controllers.HttpControllerDescriptor> InitializeControllerDictionary()
