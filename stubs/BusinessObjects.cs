@@ -162,13 +162,11 @@ namespace Belvidex.Components.Crm.BusinessObjects
 
         public LinkWrapper(string fromEntityName, string fromAttributeName, string toEntityName, string toAttributeName)
         {
-            FromEntityName = fromEntityName;
             FromAttributeName = fromAttributeName;
             ToEntityName = toEntityName;
             ToAttributeName = toAttributeName;
         }
 
-        public string FromEntityName { get; private set; }
         public string FromAttributeName { get; private set; }
         public string ToEntityName { get; private set; }
         public string ToAttributeName { get; private set; }
@@ -233,13 +231,12 @@ namespace Belvidex.Components.Crm.BusinessObjects
     {
         private readonly List<Tuple<string, OrderType>> orders = new List<Tuple<string, OrderType>>();
 
+        // The execution option chooses a cache on the real platform; this store has none, so every option reads the records.
         public QueryWrapper(string entityName, DataRequestExecutionOption executionOption = DataRequestExecutionOption.Default)
             : base(entityName, null, entityName, null)
         {
-            ExecutionOption = executionOption;
         }
 
-        public DataRequestExecutionOption ExecutionOption { get; private set; }
         public int PageNumber { get; set; }
         public int Count { get; set; }
 

@@ -58,17 +58,10 @@ namespace Belvidex.Adapters.Platform.Core
         {
             return new DateTimeAttribute(value, TimeZoneInfo.Local);
         }
-
-        public override string ToString()
-        {
-            return Value.ToShortDateString();
-        }
     }
 
     public class CrmProperty
     {
-        public string Name { get; set; }
-        public object PropertyValue { get; set; }
         public string PropertyDisplayValue { get; set; }
     }
 
@@ -88,11 +81,7 @@ namespace Belvidex.Adapters.Platform.Core
 
         public CrmProperty this[string name]
         {
-            get
-            {
-                var value = GetPropertyValue(name);
-                return new CrmProperty { Name = name, PropertyValue = value, PropertyDisplayValue = CrmStore.Current.Format(LogicalName, name, Raw(name)) };
-            }
+            get { return new CrmProperty { PropertyDisplayValue = CrmStore.Current.Format(LogicalName, name, Raw(name)) }; }
         }
 
         public object GetPropertyValue(string name)
@@ -136,12 +125,10 @@ namespace Belvidex.Adapters.Platform.Core
             var options = CrmStore.Current.OptionSet(entityName, attributeName);
             if (options == null)
             {
-                return new AttributeMetadata { EntityLogicalName = entityName, LogicalName = attributeName };
+                return new AttributeMetadata();
             }
             return new PicklistAttributeMetadata
             {
-                EntityLogicalName = entityName,
-                LogicalName = attributeName,
                 Options = options.Properties()
                     .Select(o => new OptionMetadata { Value = int.Parse(o.Name), Label = new Label { UserLocLabel = new LocalizedLabel { Label = (string)o.Value } } })
                     .ToArray()
@@ -154,8 +141,6 @@ namespace Belvidex.Adapters.Platform.Core.Metadata
 {
     public class AttributeMetadata
     {
-        public string EntityLogicalName { get; set; }
-        public string LogicalName { get; set; }
     }
 
     public class PicklistAttributeMetadata : AttributeMetadata

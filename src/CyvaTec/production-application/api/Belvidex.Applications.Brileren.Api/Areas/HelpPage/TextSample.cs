@@ -1,5 +1,3 @@
-using System;
-
 namespace Belvidex.Applications.Brileren.Api.Areas.HelpPage
 {
     /// <summary>
@@ -9,10 +7,6 @@ namespace Belvidex.Applications.Brileren.Api.Areas.HelpPage
     {
         public TextSample(string text)
         {
-            if (text == null)
-            {
-                throw new ArgumentNullException("text");
-            }
             Text = text;
         }
 

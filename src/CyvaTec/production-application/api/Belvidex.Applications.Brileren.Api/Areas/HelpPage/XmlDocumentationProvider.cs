@@ -24,10 +24,6 @@ namespace Belvidex.Applications.Brileren.Api.Areas.HelpPage
         /// <param name="documentPath">The physical path to XML document.</param>
         public XmlDocumentationProvider(string documentPath)
         {
-            if (documentPath == null)
-            {
-                throw new ArgumentNullException("documentPath");
-            }
             XPathDocument xpath = new XPathDocument(documentPath);
             _documentNavigator = xpath.CreateNavigator();
         }
