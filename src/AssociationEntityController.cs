@@ -86,7 +86,7 @@ namespace Belvidex.Applications.Brileren.Api.Controllers
                         var ces = ContinuingEducationActivityBusinessObject.GetPdcsWithinCycle(contactId,
                             certification.brileren_startdate.Value, certification.belvidex_expirationdate.Value);
 
-                        if (classes.Count > 0)
+                        if (ces.Count > 0)
                         {
                             var queryWrapper = new QueryWrapper(ClassRegistration.EntityLogicalName);
                             queryWrapper.AppendFilter(ClassRegistration.Fields.belvidex_contactid, contactId);
@@ -117,8 +117,8 @@ namespace Belvidex.Applications.Brileren.Api.Controllers
                                 {
                                     ActivityId = @class != null && !string.IsNullOrEmpty(@class.brileren_classnumber) ? @class.brileren_classnumber_displayvalue : string.Empty,
                                     PdcId = ce != null && ce.belvidex_continuingeducationactivityid != null ? ce.Id : Guid.Empty,
-                                    EndDate = ce != null && ce.belvidex_date != null ? ce.belvidex_date.Value.ToShortDateString() : @class.belvidex_classenddate_displayvalue,
-                                    StartDate = ce != null && ce.brileren_activitystartdate != null ? ce.brileren_activitystartdate.Value.ToShortDateString() : @class.belvidex_classbegindate_displayvalue,
+                                    EndDate = ce != null && ce.belvidex_date != null ? ce.belvidex_date.Value.ToShortDateString() : @class?.belvidex_classenddate_displayvalue,
+                                    StartDate = ce != null && ce.brileren_activitystartdate != null ? ce.brileren_activitystartdate.Value.ToShortDateString() : @class?.belvidex_classbegindate_displayvalue,
                                     ActivityName = @class != null && !string.IsNullOrEmpty(@class.belvidex_name) ? @class.belvidex_name_displayvalue : ce.belvidex_name_displayvalue,
                                     EarnedPdc = course != null && !string.IsNullOrEmpty(course.belvidex_cecredits) ? course.belvidex_cecredits_displayvalue : ce.brileren_units_displayvalue,
                                     Speaker = @class != null && !string.IsNullOrEmpty(@class.brileren_speaker) ? @class.brileren_speaker_displayvalue : string.Empty,
@@ -229,7 +229,7 @@ namespace Belvidex.Applications.Brileren.Api.Controllers
             }
             else //Service
             {
-                var certLinkWrapper = new LinkWrapper(Certification.EntityLogicalName,
+                var certLinkWrapper = new LinkWrapper(Belvidex.Components.Crm.BusinessObjects.Education.Model.belvidex_classregistration.EntityLogicalName,
                     Belvidex.Components.Crm.BusinessObjects.Education.Model.belvidex_classregistration.Fields.belvidex_contactid, Contact.EntityLogicalName,
                     Contact.Fields.ContactId);
                 certLinkWrapper.AppendFilter(Contact.Fields.brileren_ssouid, contactId);
@@ -489,6 +489,14 @@ namespace Belvidex.Applications.Brileren.Api.Controllers
                 {
                     result.AddErrorMessage("No activity name was indicated.");
                 }
+            }
+
+            int programTypeValue;
+            if (!string.IsNullOrEmpty(programType) && !int.TryParse(programType, out programTypeValue)
+                && (@class == null || (course != null && course.brileren_adhocentry != null && course.brileren_adhocentry.Value))
+                && !((PicklistAttributeMetadata)PlatformContext.Current.MetadataRequestHandler.RetrieveAttributeMetadata("belvidex_class", Class.Fields.brileren_programtype)).Options.Any(x => x.Label.UserLocLabel.Label.IndexOf(programType, StringComparison.CurrentCultureIgnoreCase) >= 0))
+            {
+                result.AddErrorMessage("'" + programType + "' is not a recognized Program Type.");
             }
 
             if (!result.IsValid)
@@ -790,9 +798,9 @@ namespace Belvidex.Applications.Brileren.Api.Controllers
 
                 foreach (var type in contributionTypes)
                 {
-                    if (!Enum.IsDefined(typeof(ActivityValidator.WritingActivityContributionType), type))
+                    if (!Enum.IsDefined(typeof(ActivityValidator.WritingActivityContributionType), RemoveLeadingSpace(type)))
                     {
-                        result.AddErrorMessage("'" + type + "' is not a recognized Writing Activity Contribution Type.");
+                        result.AddErrorMessage("'" + RemoveLeadingSpace(type) + "' is not a recognized Writing Activity Contribution Type.");
                     }
                 }
             }
@@ -811,9 +819,9 @@ namespace Belvidex.Applications.Brileren.Api.Controllers
 
                 foreach (var type in publicationTypes)
                 {
-                    if (!Enum.IsDefined(typeof(ActivityValidator.WritingActivityPublicationType), type))
+                    if (!Enum.IsDefined(typeof(ActivityValidator.WritingActivityPublicationType), RemoveLeadingSpace(type)))
                     {
-                        result.AddErrorMessage("'" + type + "' is not a recognized Writing Activity Publication Type.");
+                        result.AddErrorMessage("'" + RemoveLeadingSpace(type) + "' is not a recognized Writing Activity Publication Type.");
                     }
                 }
             }
@@ -1625,7 +1633,7 @@ namespace Belvidex.Applications.Brileren.Api.Controllers
                             var annotation = DynamicEntityBusinessObject.Create<AnnotationBusinessObject>();
                             annotation.filename = fileData.Item1;
                             annotation.documentbody = Convert.ToBase64String(fileData.Item3);
-                            annotation.mimetype = fileData.Item2;
+                            annotation.mimetype = System.Web.MimeMapping.GetMimeMapping(fileData.Item1);
                             annotation.subject = fileData.Item1;
                             annotation.objectid = activity.Id;
                             annotation.objecttypecode = "belvidex_continuingeducationactivity";
@@ -1761,7 +1769,7 @@ namespace Belvidex.Applications.Brileren.Api.Controllers
         }
 
         /// <summary>
-        /// Checks if the contact has an attended, active registration for the class.
+        /// Checks if the contact has an attended, active registration for the class, unless the class is an adhoc entry (those are updated).
         /// </summary>
         /// <param name="contactId"></param>
         /// <param name="classNumber"></param>
@@ -1783,6 +1791,9 @@ namespace Belvidex.Applications.Brileren.Api.Controllers
                 linkWrapper
                     .AppendFilter(Belvidex.Components.Brileren.BusinessObjects.Education.Model.belvidex_class
                         .Fields.brileren_classnumber, classNumber);
+                var courseLink = new LinkWrapper(ClassBusinessObject.EntityLogicalName, "belvidex_courseid", CourseBusinessObject.EntityLogicalName, "belvidex_courseid");
+                courseLink.AppendFilter("brileren_adhocentry", true, ConditionOperator.NotEqual);
+                linkWrapper.AppendLink(courseLink);
                 queryWrapper.AppendLink(linkWrapper);
                 return queryWrapper.ExecuteExists();
             }

@@ -1,6 +1,6 @@
 // Stand-in for the vendor's CMS users and membership: CMS users are the contacts, their roles are
 // belvidex_cmsuserrole records tied to them through belvidex_cmsuserrole_contact rows, and the
-// membership provider finds users by their login e-mail (emailaddress2) and mails the reset link.
+// membership provider finds users by their login name (belvidex_username) and mails the reset link.
 using System;
 using System.Configuration;
 using System.Linq;
@@ -37,7 +37,7 @@ namespace Belvidex.Components.Crm.BusinessObjects.ContentManagement
     {
         public const string EntityLogicalName = "contact";
 
-        public string UserName { get { return GetValue<string>("emailaddress2"); } }
+        public string UserName { get { return GetValue<string>("belvidex_username"); } }
         public string FriendlyName { get { return GetValue<string>("fullname"); } }
         public string PrimaryEmailAddress { get { return GetValue<string>("emailaddress1"); } }
     }
@@ -136,7 +136,7 @@ namespace Belvidex.Components.Crm.Web.Authentication
     {
         public override MembershipUser GetUser(string username, bool userIsOnline)
         {
-            var user = AuthenticationCache.Current.RetrieveUser("emailaddress2", username);
+            var user = AuthenticationCache.Current.RetrieveUser("belvidex_username", username);
             return user == null ? null : new CrmMembershipUser(Name, user);
         }
 

@@ -162,11 +162,13 @@ namespace Belvidex.Components.Crm.BusinessObjects
 
         public LinkWrapper(string fromEntityName, string fromAttributeName, string toEntityName, string toAttributeName)
         {
+            FromEntityName = fromEntityName;
             FromAttributeName = fromAttributeName;
             ToEntityName = toEntityName;
             ToAttributeName = toAttributeName;
         }
 
+        public string FromEntityName { get; private set; }
         public string FromAttributeName { get; private set; }
         public string ToEntityName { get; private set; }
         public string ToAttributeName { get; private set; }
@@ -188,8 +190,13 @@ namespace Belvidex.Components.Crm.BusinessObjects
             filters.Add(Tuple.Create(attributeName, (object)values.Cast<object>().ToList(), conditionOperator));
         }
 
+        // As on the CRM server, a link joins from the entity of the query or link that it is appended to.
         public void AppendLink(LinkWrapper link)
         {
+            if (link.FromEntityName != ToEntityName)
+            {
+                throw new InvalidOperationException("A link from " + link.FromEntityName + " can not be appended to " + ToEntityName + ".");
+            }
             links.Add(link);
         }
 

@@ -35,6 +35,8 @@ namespace Belvidex.Applications.Brileren.Api.Controllers
             var contact = id.Context == AuthorizationHelper.TokenContext.Service ? GetContact(contactId.ToString()) : DynamicEntityBusinessObject.Create<ContactBusinessObject>(contactId);
 
             var badges = new List<BadgeInformation>();
+            if (contact == null)
+                return badges.ToArray();
 
             var query = new QueryWrapper("belvidex_badge");
             var link = new LinkWrapper("belvidex_badge", "activityid", "activityparty", "activityid");

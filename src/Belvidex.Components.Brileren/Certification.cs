@@ -35,7 +35,6 @@ namespace Belvidex.Components.Brileren.BusinessObjects.Certification
         public string brileren_maximumorganizationallowedce_displayvalue { get { return GetDisplayValue(); } }
         public decimal? brileren_maximumprofessionallowedce { get { return GetValue<decimal?>(); } }
         public string brileren_maximumprofessionallowedce_displayvalue { get { return GetDisplayValue(); } }
-        public string brileren_maximumeducationallowedce_displayvalue { get { return GetDisplayValue(); } }
         public string brileren_minimumoverallcerequired_displayvalue { get { return GetDisplayValue(); } }
     }
 }

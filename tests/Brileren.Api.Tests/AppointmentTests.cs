@@ -103,8 +103,9 @@ namespace Brileren.Api.Tests
         }
 
         [Fact]
-        public async Task SubmitAppointmentTestRefusesAnUnknownAction()
+        public async Task SubmitAppointmentTestRefusesAWrongKeyOrAnUnknownAction()
         {
+            Assert.Equal(("FAIL", "The following error has occurred: The supplied securityKey is invalid"), await PostForm("SubmitAppointmentTest", TestForm("NoShow"), ApiHost.Key));
             Assert.Equal(("FAIL", "Invalid appointment action code provided."), await PostForm("SubmitAppointmentTest", TestForm("Postpone")));
         }
     }

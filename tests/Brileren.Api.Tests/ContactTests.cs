@@ -89,6 +89,7 @@ namespace Brileren.Api.Tests
         {
             var token = await api.Login("alex.morgan@example.com");
             Assert.Equal(403, (await api.Get("api/v1.0/membershipuser?userName=" + Jamie, token)).Status);
+            Assert.Equal(403, (await api.Get("api/v1.0/membershipuser/" + ApiHost.Jamie, token)).Status);
             Assert.Equal(403, (await api.Get("api/v1.0/membershipuser?userName=alex.morgan@example.com", await api.ServiceLogin())).Status);
             Assert.Equal(403, (await api.Get("api/v1.0/membershipuser?pageSize=10&pageIndex=0", token)).Status);
             Assert.Equal(403, (await api.Get("api/v1.0/membershipuser?updatedSince=2020-01-01&pageSize=10&pageIndex=0", token)).Status);
@@ -111,10 +112,12 @@ namespace Brileren.Api.Tests
         }
 
         [Fact]
-        public async Task ResetPasswordMailsTheResetLink()
+        public async Task ResetPasswordMailsTheResetLinkAndKeepsTheUserName()
         {
             var mail = Assert.Single(await ResetAndCollectMail("sam.rivera@example.com"));
             Assert.Matches(@"https://portal\.brileren\.example/Profile/PasswordReset/PasswordReset\.aspx\?id=[^&\s]+&temp=\S+", mail);
+            var (_, sam) = await api.Get("api/v1.0/membershipuser?userName=sam.rivera@example.com", await api.Login("sam.rivera@example.com"));
+            Assert.Equal("sam.rivera@example.com", (string)sam["UserName"]);
         }
 
         [Fact]
@@ -137,8 +140,10 @@ namespace Brileren.Api.Tests
             Assert.Equal(new DateTime(2024, 3, 1), (DateTime)badges[0]["InitialCertificationDate"]);
             Assert.Equal(new DateTime(2027, 2, 28), (DateTime)badges[0]["EndDate"]);
 
-            var (_, byService) = await api.Get("api/v1.0/badge?contactId=" + ApiHost.AlexSso, await api.ServiceLogin());
+            var service = await api.ServiceLogin();
+            var (_, byService) = await api.Get("api/v1.0/badge?contactId=" + ApiHost.AlexSso, service);
             Assert.Equal("Brileren Certified Professional Badge", (string)Assert.Single(byService)["Credential"]);
+            Assert.Empty((await api.Get("api/v1.0/badge?contactId=" + Guid.NewGuid(), service)).Json);
 
             var jamie = await api.Login(Jamie);
             Assert.Empty((await api.Get("api/v1.0/badge?contactId=" + ApiHost.Jamie, jamie)).Json);

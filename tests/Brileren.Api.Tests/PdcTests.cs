@@ -17,6 +17,8 @@ namespace Brileren.Api.Tests
     {
         private const string JamieSso = "550a1d00-0000-4000-8000-000000000002";
         private const string AlexOrganizationPdc = "cea00000-0000-4000-8000-000000000003";
+        // Robin has a certification without a type, one organization PDC and no attended class.
+        private const string RobinSso = "550a1d00-0000-4000-8000-000000000004";
         private readonly ApiHost api;
 
         public PdcTests(ApiHost api)
@@ -47,6 +49,7 @@ namespace Brileren.Api.Tests
             var (_, byService) = await api.Post("api/v1.0/certification?contactId=" + ApiHost.AlexSso, await api.ServiceLogin());
             Assert.Equal(new DateTime(2024, 3, 1), (DateTime)byService["certificationDetails"]["StartDate"]);
             Assert.Equal(JTokenType.Null, (await api.Post("api/v1.0/certification?contactId=" + ApiHost.Sam, await api.Login("sam.rivera@example.com"))).Json["certificationDetails"].Type);
+            Assert.Equal(500, (await api.Post("api/v1.0/certification?contactId=" + RobinSso, await api.ServiceLogin())).Status);
             Assert.Equal(403, (await api.Post("api/v1.0/certification?contactId=" + ApiHost.Jamie, token)).Status);
         }
 
@@ -68,6 +71,8 @@ namespace Brileren.Api.Tests
 
             var (_, byService) = await api.Get("api/v1.0/pdc?contactId=" + ApiHost.AlexSso, await api.ServiceLogin());
             Assert.Equal(list.Select(x => (string)x["PdcId"]), byService.Select(x => (string)x["PdcId"]));
+            var (_, robins) = await api.Get("api/v1.0/pdc?contactId=" + RobinSso, await api.ServiceLogin());
+            Assert.Equal("cea00000-0000-4000-8000-000000000005", (string)Assert.Single(robins)["PdcId"]);
             Assert.Equal(403, (await api.Get("api/v1.0/pdc?contactId=" + ApiHost.Alex, await api.Login("jamie.lee@example.com"))).Status);
         }
 
@@ -113,7 +118,7 @@ namespace Brileren.Api.Tests
                 found = (await Pdc("activityId=" + number + "&contactId=" + ApiHost.Jamie, token, HttpMethod.Delete)).Contains("Info: Pdc deletion successful!");
             Assert.True(found);
 
-            // Alex's registration on the adhoc class 100104 updates that class (same values, so nothing else sees a change).
+            // Alex's attended registration on the adhoc class 100104 updates that class (same values, so nothing else sees a change).
             Assert.Equal(new[] { "Info: Pdc upsert successful!" }, await Pdc("activityId=100104&" +
                 Upsert(ApiHost.Alex, "2025-05-20", "2025-05-20", "Local HR Meetup", "Chicago HR Meetup Group", "1.5", "Classroom"), await api.Login("alex.morgan@example.com")));
         }
@@ -135,6 +140,7 @@ namespace Brileren.Api.Tests
 
             Assert.Equal(new[] { "Error: Unable to parse Start Date as a DateTime.", "Error: Unable to parse End Date as a DateTime." },
                 await Pdc(Upsert(ApiHost.Alex, "soon", "", "Talk", "Someone", "1"), token));
+            Assert.Equal(new[] { "Error: 'podcast' is not a recognized Program Type." }, await Pdc(Upsert(ApiHost.Alex, "2025-05-01", "2025-05-02", "Talk", "Someone", "1", "podcast"), token));
         }
 
         [Fact]
@@ -148,8 +154,11 @@ namespace Brileren.Api.Tests
         }
 
         [Fact]
-        public async Task DeleteDeactivatesTheRegistration()
+        public async Task DeleteDeactivatesTheRegistrationForTheUserOrAService()
         {
+            // The service names Alex by his SSO id; his registration on the retired class 100105 is outside every list.
+            Assert.Equal(new[] { "Info: Pdc deletion successful!" }, await Pdc("activityId=100105&contactId=" + ApiHost.AlexSso, await api.ServiceLogin(), HttpMethod.Delete));
+
             var token = await api.Login("jamie.lee@example.com");
             Assert.Equal(new[] { "Info: Pdc deletion successful!" }, await Pdc("activityId=100103&contactId=" + ApiHost.Jamie, token, HttpMethod.Delete));
             Assert.Equal(new[] { "Error: Unable to locate registration with given parameters." }, await Pdc("activityId=100103&contactId=" + ApiHost.Jamie, token, HttpMethod.Delete));

@@ -60,7 +60,7 @@ namespace Belvidex.Applications.Brileren.Api.Controllers
 
             catch
             {
-
+                throw new HttpResponseException(HttpStatusCode.InternalServerError);
             }
             return new CertificationInformation();
 
@@ -103,7 +103,7 @@ namespace Belvidex.Applications.Brileren.Api.Controllers
             pdcItems.Add(new CertificationModelPdcItem
             {
                 type = "Advance Your Education - Instructor Led",
-                maximumAllowed = certType.brileren_maximumeducationallowedce_displayvalue,
+                maximumAllowed = certType.brileren_maximuminstructorledpdcs_displayvalue,
                 pdcsEarned = mostRecentCert.brileren_advanceyoureducationinstructorled_displayvalue,
                 eligiblePdcsEarned = educationInstructorLed == null
                                         ? ""

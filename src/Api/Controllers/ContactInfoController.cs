@@ -37,6 +37,10 @@ namespace Belvidex.Applications.Brileren.Api.Controllers
             var contact = tokenId.Context == AuthorizationHelper.TokenContext.Service ? 
                 GetContact(contactId.ToString()) :
                 DynamicEntityBusinessObject.Create<ContactBusinessObject>(contactId);
+            if (contact == null)
+            {
+                throw new HttpResponseException(HttpStatusCode.NotFound);
+            }
 
             return new ContactInformation(contact);
         }
@@ -64,7 +68,12 @@ namespace Belvidex.Applications.Brileren.Api.Controllers
             var contact = tokenId.Context == AuthorizationHelper.TokenContext.Service ?
                 GetContact(contactInfo.contactId.ToString()) :
                 DynamicEntityBusinessObject.Create<ContactBusinessObject>(contactInfo.contactId);
-
+            if (contact == null)
+            {
+                var result = new ValidatorResult();
+                result.AddErrorMessage("Could not find contact.");
+                return result;
+            }
 
             return UpdateContact(contact, contactInfo);
         }

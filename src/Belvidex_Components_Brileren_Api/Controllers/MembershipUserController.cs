@@ -47,7 +47,7 @@ namespace Belvidex.Applications.Brileren.Api.Controllers
         public MembershipUser Get(Guid id)
         {
             AuthorizationHelper.ApiId apiId;
-            if (!AuthorizationHelper.ValidateAuthToken(this.Request, out apiId) || apiId.Context != AuthorizationHelper.TokenContext.User)
+            if (!AuthorizationHelper.ValidateAuthToken(this.Request, out apiId) || apiId.Context != AuthorizationHelper.TokenContext.User || apiId.Id != id)
             {
                 throw new HttpResponseException(HttpStatusCode.Forbidden);
             }

@@ -75,6 +75,11 @@ namespace Belvidex.Applications.Brileren.Api.Controllers
         if (apiId.Context == AuthorizationHelper.TokenContext.Service)
         {
           contactId = RetrieveContactIdFromSsouid(contactId.ToString());
+          if (contactId == Guid.Empty)
+          {
+            result.AddErrorMessage("Could not find contact with the given SSOUID.");
+            return result;
+          }
         }
 
         // Just using DateTime methods will return the minumum datetime if it encounters a problem.
@@ -143,6 +148,11 @@ namespace Belvidex.Applications.Brileren.Api.Controllers
         
         if (microcredentialBO == null)
         {
+          if (certifications.Length == 0)
+          {
+            result.AddErrorMessage("Unable to create microcredental for a contact without a certification.");
+            return result;
+          }
           microcredentialBO = MicrocredentialBusinessObject.Create<MicrocredentialBusinessObject>();
           microcredentialBO.brileren_contact = contactId;
           microcredentialBO.brileren_certification = certifications.First().Id;

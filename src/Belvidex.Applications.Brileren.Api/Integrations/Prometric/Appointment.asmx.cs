@@ -72,7 +72,7 @@ namespace Belvidex.Applications.Brileren.Api.Prometric
 
                     using (StringWriter stringWriter = new StringWriter())
                     {
-                        serializer.Serialize(stringWriter, transaction);
+                        serializer.Serialize(stringWriter, serializer.Deserialize(new StringReader(transaction)));
                         Trace.Current.LogMessage("Incoming transcation " + stringWriter.ToString());
                     }
                 }
@@ -90,6 +90,8 @@ namespace Belvidex.Applications.Brileren.Api.Prometric
         {
             try
             {
+                Security.ValidateIntegrationSecurityKey("The supplied securityKey is invalid");
+
                 var actionType = appointmentTypeTransactionType.CANCELLED;
 
                 switch (action)
@@ -268,7 +270,7 @@ namespace Belvidex.Applications.Brileren.Api.Prometric
                                 projectedAddress = string.Join("\n", addressLines);
                             }
 
-                            testApplication.brileren_appointmentlocation = $"Site ID: {site.siteId.ToString()} \nName: {site.name} \nRegion: {site.region} \nTimezone: {(site.timeZoneOffset == null ? "" : "GMT" + site.timeZoneOffset)} \nAddress: {projectedAddress}";
+                            testApplication.brileren_appointmentlocation = $"Site ID: {site.siteId} \nName: {site.name} \nRegion: {site.region} \nTimezone: {(site.timeZoneOffset == null ? "" : "GMT" + site.timeZoneOffset)} \nAddress: {projectedAddress}";
                             Trace.Current.LogMessage("Appointment location captured: " + testApplication.brileren_appointmentlocation);
                             aggregateMessages.Add($"Appointment location information updated for {eligibilityId}.");
                         }

@@ -51,19 +51,19 @@ namespace Belvidex.Applications.Brileren.Api.Model
 
             var locationLookup = instance != null && instance.belvidex_locationid != null ? ClassLocationBusinessObject.Create<ClassLocationBusinessObject>(instance.belvidex_locationid.Value) : null;
 
-            ActivityId = instance.brileren_classnumber_displayvalue;
-            ActivityName = instance.belvidex_name_displayvalue;
-            StartDate = instance.belvidex_classbegindate.Value;
-            EndDate = instance.belvidex_classenddate.Value;
+            ActivityId = instance?.brileren_classnumber_displayvalue;
+            ActivityName = instance?.belvidex_name_displayvalue;
+            StartDate = instance?.belvidex_classbegindate.Value ?? DateTime.MinValue;
+            EndDate = instance?.belvidex_classenddate.Value ?? DateTime.MinValue;
             Provider = addInfo.Provider;
             Pdc = info.Credits;
-            Speaker = instance.brileren_speaker_displayvalue;
-            Description = instance.belvidex_description_displayvalue;
+            Speaker = instance?.brileren_speaker_displayvalue;
+            Description = instance?.belvidex_description_displayvalue;
             LocationDescription = info.LocationFormattedAddress;
             StateLocation = addInfo.State;
             CountryLocation = addInfo.Country;
-            ActivityFormat = instance.brileren_programtype_displayvalue;
-            Url = instance.brileren_url_displayvalue;
+            ActivityFormat = instance?.brileren_programtype_displayvalue;
+            Url = instance?.brileren_url_displayvalue;
         }
     }
 }

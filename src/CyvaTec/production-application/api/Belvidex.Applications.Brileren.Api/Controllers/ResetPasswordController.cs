@@ -44,7 +44,7 @@ namespace Belvidex.Applications.Brileren.Api.Controllers
                 portalUrl += "/Profile/PasswordReset/PasswordReset.aspx?id=" + HttpUtility.UrlEncode(encryptedUserId) + "&temp=" + HttpUtility.UrlEncode(encryptedPassword);
 
                 user.UserEntity.SetPropertyValue("belvidex_password", randomPassword);
-                user.UserEntity.SetPropertyValue("belvidex_username", randomPassword);
+                user.UserEntity.SetPropertyValue("belvidex_username", user.UserName);
                 user.UserEntity.SetPropertyValue("belvidex_passwordreseturl", portalUrl);
 
                 user.UserEntity.Save();
