@@ -89,7 +89,7 @@ namespace Belvidex.Applications.Brileren.Api
 
         private T GetRouteVariable<T>(System.Web.Http.Routing.IHttpRouteData routeData, string name)
         {
-            if (((IDictionary<string, object>)routeData.Values).TryGetValue(name, out object result))
+            if (routeData.Values.TryGetValue(name, out object result))
                 return (T)result;
             return default(T);
         }
@@ -101,8 +101,7 @@ namespace Belvidex.Applications.Brileren.Api
             {
                 if (dictionary.Values != null)
                 {
-                    var values = dictionary.Values;
-                    if (values != null) value = values.FirstOrDefault().ToString();
+                    value = dictionary.Values.FirstOrDefault().ToString();
                 }
             }
 
@@ -114,12 +113,12 @@ namespace Belvidex.Applications.Brileren.Api
     {
         public static void Register(System.Web.Http.HttpConfiguration config)
         {
-            var route = System.Web.Http.HttpRouteCollectionExtensions.MapHttpRoute(config.Routes, 
+            config.Routes.MapHttpRoute(
                 "Brileren", 
                 "api/v1.0/{controller}/{id}", 
                 new { id = System.Web.Http.RouteParameter.Optional });
 
-            System.Web.Http.HttpConfigurationExtensions.MapHttpAttributeRoutes(config);
+            config.MapHttpAttributeRoutes();
 
             // Replace IHttpControllerSelector with your custom implementation
             GlobalConfiguration.Configuration.Services.Replace(typeof(System.Web.Http.Dispatcher.IHttpControllerSelector),
@@ -190,7 +189,7 @@ namespace Belvidex.Applications.Brileren.Api
         #region Web API Validate Security Key
         public static ApiService ValidateSecurityKey(string message = "The supplied securityKey is invalid")
         {
-            var decryptedSecurityToken = string.Empty;
+            var securityKey = string.Empty;
             var path = "/";
 
             if (System.ServiceModel.OperationContext.Current != null && System.ServiceModel.OperationContext.Current.IncomingMessageHeaders != null
@@ -198,29 +197,29 @@ namespace Belvidex.Applications.Brileren.Api
             {
                 path = System.Web.VirtualPathUtility.ToAbsolute(System.ServiceModel.OperationContext.Current.Host.Extensions
                     .Find<System.ServiceModel.Activation.VirtualPathExtension>().VirtualPath);
-                decryptedSecurityToken = System.ServiceModel.OperationContext.Current.IncomingMessageHeaders.GetHeader<string>("BelvidexSecurityKey",
+                securityKey = System.ServiceModel.OperationContext.Current.IncomingMessageHeaders.GetHeader<string>("BelvidexSecurityKey",
                     "http://vendor.example");
             }
             else if (HttpContext.Current.Request != null && HttpContext.Current.Request.Headers != null
                 && !string.IsNullOrEmpty(HttpContext.Current.Request.Headers["BelvidexSecurityKey"]))
             {
-                decryptedSecurityToken = HttpContext.Current.Request.Headers["BelvidexSecurityKey"];
+                securityKey = HttpContext.Current.Request.Headers["BelvidexSecurityKey"];
                 path = System.Web.HttpContext.Current.Request.Path;
             }
 
-            var success = RetrieveApiService(decryptedSecurityToken, message);
-            if (success != null)
+            var apiService = RetrieveApiService(securityKey, message);
+            if (apiService != null)
             {
                 if (path == "/")
                 {
                     throw new UnauthorizedAccessException("Root access is denied.");
                 }
 
-                if (success.AccessPaths.Contains("*"))
-                    return success;
+                if (apiService.AccessPaths.Contains("*"))
+                    return apiService;
 
-                if (HasAccess(success.AccessPaths, path))
-                    return success;
+                if (HasAccess(apiService.AccessPaths, path))
+                    return apiService;
             }
 
 
@@ -229,24 +228,24 @@ namespace Belvidex.Applications.Brileren.Api
 
         public static BrilerenPrometricTestingVendorIntegrationService ValidateIntegrationSecurityKey(string message)
         {
-            var decryptedSecurityToken = string.Empty;
+            var securityKey = string.Empty;
 
             if (System.ServiceModel.OperationContext.Current != null && System.ServiceModel.OperationContext.Current.IncomingMessageHeaders != null
                 && System.ServiceModel.OperationContext.Current.Host.Extensions != null)
             {
-                decryptedSecurityToken = System.ServiceModel.OperationContext.Current.IncomingMessageHeaders.GetHeader<string>("BelvidexSecurityKey",
+                securityKey = System.ServiceModel.OperationContext.Current.IncomingMessageHeaders.GetHeader<string>("BelvidexSecurityKey",
                     "http://vendor.example");
             }
             else if (HttpContext.Current.Request != null && HttpContext.Current.Request.Headers != null
                 && !string.IsNullOrEmpty(HttpContext.Current.Request.Headers["BelvidexSecurityKey"]))
             {
-                decryptedSecurityToken = HttpContext.Current.Request.Headers["BelvidexSecurityKey"];
+                securityKey = HttpContext.Current.Request.Headers["BelvidexSecurityKey"];
             }
 
-            var success = RetrieveIntegrationService(decryptedSecurityToken, message);
-            if (success != null)
+            var integrationService = RetrieveIntegrationService(securityKey, message);
+            if (integrationService != null)
             {
-                return success;
+                return integrationService;
             }
 
 
@@ -280,13 +279,13 @@ namespace Belvidex.Applications.Brileren.Api
         }
 
         #region Security Token
-        protected static ApiService RetrieveApiService(string decryptedSecurityToken, string message)
+        protected static ApiService RetrieveApiService(string securityKey, string message)
         {
-            if (!apiServices.ContainsKey(decryptedSecurityToken))
+            if (!apiServices.ContainsKey(securityKey))
             {
                 lock (apiServices)
                 {
-                    if (!apiServices.ContainsKey(decryptedSecurityToken))
+                    if (!apiServices.ContainsKey(securityKey))
                     {
                         var services = new QueryWrapper("belvidex_serviceconfiguration", DataRequestExecutionOption.Default);
                         services.AppendFilter("belvidex_integrationsettingsid", DefaultSettingsBusinessObject.Current.Id);
@@ -295,9 +294,9 @@ namespace Belvidex.Applications.Brileren.Api
                         foreach (var x in services.Execute<ServiceConfigurationBusinessObject>())
                         {
                             var service = DefaultSettingsBusinessObject.Current.LoadService(x.Id) as ApiService;
-                            if (service != null && service.SecurityKey == decryptedSecurityToken)
+                            if (service != null && service.SecurityKey == securityKey)
                             {
-                                apiServices.TryAdd(decryptedSecurityToken, new Tuple<Guid, ApiService>(x.Id, service));
+                                apiServices.TryAdd(securityKey, new Tuple<Guid, ApiService>(x.Id, service));
                                 break;
                             }
                         }
@@ -305,21 +304,21 @@ namespace Belvidex.Applications.Brileren.Api
                 }
             }
 
-            if (!apiServices.ContainsKey(decryptedSecurityToken))
+            if (!apiServices.ContainsKey(securityKey))
             {
                 throw new UnauthorizedAccessException(message);
             }
 
-            return apiServices[decryptedSecurityToken].Item2;
+            return apiServices[securityKey].Item2;
         }
 
-        protected static BrilerenPrometricTestingVendorIntegrationService RetrieveIntegrationService(string decryptedSecurityToken, string message)
+        protected static BrilerenPrometricTestingVendorIntegrationService RetrieveIntegrationService(string securityKey, string message)
         {
-            if (!integrationServices.ContainsKey(decryptedSecurityToken))
+            if (!integrationServices.ContainsKey(securityKey))
             {
                 lock (integrationServices)
                 {
-                    if (!integrationServices.ContainsKey(decryptedSecurityToken))
+                    if (!integrationServices.ContainsKey(securityKey))
                     {
                         var services = new QueryWrapper("belvidex_serviceconfiguration", DataRequestExecutionOption.Default);
                         services.AppendFilter("belvidex_integrationsettingsid",
@@ -330,9 +329,9 @@ namespace Belvidex.Applications.Brileren.Api
                         foreach (var x in services.Execute<ServiceConfigurationBusinessObject>())
                         {
                             var service = DefaultSettingsBusinessObject.Current.LoadService(x.Id) as BrilerenPrometricTestingVendorIntegrationService;
-                            if (service != null && service.SecurityKey == decryptedSecurityToken)
+                            if (service != null && service.SecurityKey == securityKey)
                             {
-                                integrationServices.TryAdd(decryptedSecurityToken, new Tuple<Guid, BrilerenPrometricTestingVendorIntegrationService>(x.Id, service));
+                                integrationServices.TryAdd(securityKey, new Tuple<Guid, BrilerenPrometricTestingVendorIntegrationService>(x.Id, service));
                                 break;
                             }
                         }
@@ -340,12 +339,12 @@ namespace Belvidex.Applications.Brileren.Api
                 }
             }
 
-            if (!integrationServices.ContainsKey(decryptedSecurityToken))
+            if (!integrationServices.ContainsKey(securityKey))
             {
                 throw new UnauthorizedAccessException(message);
             }
 
-            return integrationServices[decryptedSecurityToken].Item2;
+            return integrationServices[securityKey].Item2;
         }
         #endregion
     }
