@@ -125,7 +125,7 @@ namespace Belvidex.Applications.Brileren.Api.Controllers
                                     ActivityFormat = @class != null && @class.brileren_programtype != null ? @class.brileren_programtype_displayvalue : string.Empty,
                                     Provider = provider == null ? string.Empty : provider.belvidex_name_displayvalue,
                                     ContactId = contactId,
-                                    Claimed = !(ce != null && ce.statuscode != null) || ce.statuscode.Value != 533470002,
+                                    Claimed = !(ce != null && ce.statuscode != null) || ce.statuscode.Value != PdcPendingRegistrationStatusCode,
                                     IsImported = ce != null && ce.brileren_imported != null && ce.brileren_imported.Value,
                                     Type = ce.brileren_category_displayvalue,
                                 };
@@ -221,34 +221,34 @@ namespace Belvidex.Applications.Brileren.Api.Controllers
                 return result;
             }
 
-            var testCertQuery = new QueryWrapper(Belvidex.Components.Crm.BusinessObjects.Education.Model.belvidex_classregistration.EntityLogicalName);
+            var registrationQuery = new QueryWrapper(Belvidex.Components.Crm.BusinessObjects.Education.Model.belvidex_classregistration.EntityLogicalName);
 
             if (apiId.Context == AuthorizationHelper.TokenContext.User)
             {
-                testCertQuery.AppendFilter(Belvidex.Components.Crm.BusinessObjects.Education.Model.belvidex_classregistration.Fields.belvidex_contactid, contactId);
+                registrationQuery.AppendFilter(Belvidex.Components.Crm.BusinessObjects.Education.Model.belvidex_classregistration.Fields.belvidex_contactid, contactId);
             }
             else //Service
             {
-                var certLinkWrapper = new LinkWrapper(Belvidex.Components.Crm.BusinessObjects.Education.Model.belvidex_classregistration.EntityLogicalName,
+                var contactLinkWrapper = new LinkWrapper(Belvidex.Components.Crm.BusinessObjects.Education.Model.belvidex_classregistration.EntityLogicalName,
                     Belvidex.Components.Crm.BusinessObjects.Education.Model.belvidex_classregistration.Fields.belvidex_contactid, Contact.EntityLogicalName,
                     Contact.Fields.ContactId);
-                certLinkWrapper.AppendFilter(Contact.Fields.brileren_ssouid, contactId);
+                contactLinkWrapper.AppendFilter(Contact.Fields.brileren_ssouid, contactId);
 
-                testCertQuery.AppendLink(certLinkWrapper);
+                registrationQuery.AppendLink(contactLinkWrapper);
             }
-            testCertQuery.AppendFilter(Belvidex.Components.Crm.BusinessObjects.Education.Model.belvidex_classregistration.Fields.statuscode,
+            registrationQuery.AppendFilter(Belvidex.Components.Crm.BusinessObjects.Education.Model.belvidex_classregistration.Fields.statuscode,
                 InactiveStatusCode,
                 ConditionOperator.NotEqual);
 
 
-            var HasClassLinkWrapper = new LinkWrapper(Belvidex.Components.Crm.BusinessObjects.Education.Model.belvidex_classregistration.EntityLogicalName,
+            var classLinkWrapper = new LinkWrapper(Belvidex.Components.Crm.BusinessObjects.Education.Model.belvidex_classregistration.EntityLogicalName,
                 Belvidex.Components.Crm.BusinessObjects.Education.Model.belvidex_classregistration.Fields.belvidex_classid, Belvidex.Components.Brileren.BusinessObjects.Education.Model.belvidex_class.EntityLogicalName,
                 Belvidex.Components.Brileren.BusinessObjects.Education.Model.belvidex_class.Fields.belvidex_classId);
 
-            HasClassLinkWrapper.AppendFilter(Belvidex.Components.Brileren.BusinessObjects.Education.Model.belvidex_class.Fields.brileren_classnumber, activityId);
-            testCertQuery.AppendLink(HasClassLinkWrapper);
+            classLinkWrapper.AppendFilter(Belvidex.Components.Brileren.BusinessObjects.Education.Model.belvidex_class.Fields.brileren_classnumber, activityId);
+            registrationQuery.AppendLink(classLinkWrapper);
 
-            var registrationObj = testCertQuery.ExecuteFirstOrNull<ClassRegistrationBusinessObject>();
+            var registrationObj = registrationQuery.ExecuteFirstOrNull<ClassRegistrationBusinessObject>();
 
             if (registrationObj == null)
             {
@@ -621,11 +621,11 @@ namespace Belvidex.Applications.Brileren.Api.Controllers
                     result.AddErrorMessage("Competency Type List is a required field.");
                 }
 
-                var allCompentencyValidators = GetPdcValidatorsOfSubtype((int)Belvidex.Components.Brileren.BusinessObjects.Education.Model.brileren_pdctype.Subtype_OptionSet.Organization_Activity_410920003);
+                var allCompetencyValidators = GetPdcValidatorsOfSubtype((int)Belvidex.Components.Brileren.BusinessObjects.Education.Model.brileren_pdctype.Subtype_OptionSet.Organization_Activity_410920003);
                 foreach (var type in competencyTypes)
                 {
                     var formattedType = RemoveLeadingSpace(type);
-                    var recognizedValidator = allCompentencyValidators.FirstOrDefault(x => string.Equals(x.brileren_name_displayvalue.ToLower(), formattedType.ToLower()));
+                    var recognizedValidator = allCompetencyValidators.FirstOrDefault(x => string.Equals(x.brileren_name_displayvalue.ToLower(), formattedType.ToLower()));
 
                     if (recognizedValidator == null)
                     {
@@ -1191,12 +1191,9 @@ namespace Belvidex.Applications.Brileren.Api.Controllers
             result = validator.ValidateMembership(parsedStartDate, parsedEndDate, membershipSubType, otherInfo);
 
             if (!result.IsValid) return result;
-            var startOfMembership = new DateTime(1, 1, 1);
-            var startDateObj = parsedStartDate;
-            var endDateObj = parsedEndDate;
-            var durationTime = endDateObj - startDateObj;
+            var durationTime = parsedEndDate - parsedStartDate;
 
-            var overallValue = ((startOfMembership + durationTime).Year - 1) * 3;
+            var overallValue = ((DateTime.MinValue + durationTime).Year - 1) * 3;
 
             var text = "Start Date: " + parsedStartDate.ToShortDateString() + "\n";
             text += "End Date: " + parsedEndDate.ToShortDateString() + "\n";
@@ -1209,7 +1206,7 @@ namespace Belvidex.Applications.Brileren.Api.Controllers
             createdActivity.belvidex_name = "Profession Activity | Membership Activity - " + contact.fullname_displayvalue;
             createdActivity.belvidex_contactid = contact.Id;
             createdActivity.brileren_category = (int)Belvidex.Components.Brileren.BusinessObjects.Education.Model.belvidex_continuingeducationactivity.brileren_activitytype_OptionSet.Writing_Activity_410920002;
-            createdActivity.brileren_units = (decimal)(overallValue > 9 ? 9 : overallValue);
+            createdActivity.brileren_units = overallValue > 9 ? 9 : overallValue;
             createdActivity.brileren_activitystartdate = parsedStartDate;
             createdActivity.belvidex_date = parsedEndDate;
             createdActivity.belvidex_description = text;
@@ -1325,10 +1322,7 @@ namespace Belvidex.Applications.Brileren.Api.Controllers
             result = validator.ValidateVolunteering(parsedStartDate, parsedEndDate, recognizedValidator.brileren_name_displayvalue, otherInfo, earnedPdc, earnedPdc, recognizedValidator.Id.ToString());
 
             if (!result.IsValid) return result;
-            var startOfMembership = new DateTime(1, 1, 1);
-            var startDateObj = parsedStartDate;
-            var endDateObj = parsedEndDate;
-            var durationTime = endDateObj - startDateObj;
+            var durationTime = parsedEndDate - parsedStartDate;
 
             var text = string.Format("Type of Volunteer Activity: {0}\nStart Date: {1}\nEnd Date: {2}", recognizedValidator.brileren_name_displayvalue, parsedStartDate.ToShortDateString(), parsedEndDate.ToShortDateString());
 
@@ -1343,7 +1337,7 @@ namespace Belvidex.Applications.Brileren.Api.Controllers
             createdActivity.brileren_category = (int)Belvidex.Components.Brileren.BusinessObjects.Education.Model.belvidex_continuingeducationactivity.brileren_activitytype_OptionSet.Writing_Activity_410920002;
             if (recognizedValidator.brileren_validationaggregate.Value == 410920002 && !ActivityValidator.IsActiveParticipationInExamItemDevelopment(recognizedValidator))
             {
-                createdActivity.brileren_units = (decimal)((startOfMembership + durationTime).Year - 1) * recognizedValidator.brileren_maxpdcentryperyear.Value;
+                createdActivity.brileren_units = ((DateTime.MinValue + durationTime).Year - 1) * recognizedValidator.brileren_maxpdcentryperyear.Value;
             }
             else if (ActivityValidator.IsOther(recognizedValidator))
             {
@@ -1513,33 +1507,33 @@ namespace Belvidex.Applications.Brileren.Api.Controllers
                 return result;
             }
 
-            var testCertQuery = new QueryWrapper(Belvidex.Components.Crm.BusinessObjects.Education.Model.belvidex_classregistration.EntityLogicalName);
+            var registrationQuery = new QueryWrapper(Belvidex.Components.Crm.BusinessObjects.Education.Model.belvidex_classregistration.EntityLogicalName);
 
             if (apiId.Context == AuthorizationHelper.TokenContext.User)
             {
-                testCertQuery.AppendFilter(Belvidex.Components.Crm.BusinessObjects.Education.Model.belvidex_classregistration.Fields.belvidex_contactid, contactId);
+                registrationQuery.AppendFilter(Belvidex.Components.Crm.BusinessObjects.Education.Model.belvidex_classregistration.Fields.belvidex_contactid, contactId);
             }
             else //Service
             {
-                var certLinkWrapper = new LinkWrapper(Belvidex.Components.Crm.BusinessObjects.Education.Model.belvidex_classregistration.EntityLogicalName,
+                var contactLinkWrapper = new LinkWrapper(Belvidex.Components.Crm.BusinessObjects.Education.Model.belvidex_classregistration.EntityLogicalName,
                     Belvidex.Components.Crm.BusinessObjects.Education.Model.belvidex_classregistration.Fields.belvidex_contactid, Contact.EntityLogicalName,
                     Contact.Fields.ContactId);
-                certLinkWrapper.AppendFilter(Contact.Fields.brileren_ssouid, contactId);
+                contactLinkWrapper.AppendFilter(Contact.Fields.brileren_ssouid, contactId);
 
-                testCertQuery.AppendLink(certLinkWrapper);
+                registrationQuery.AppendLink(contactLinkWrapper);
             }
-            testCertQuery.AppendFilter(Belvidex.Components.Crm.BusinessObjects.Education.Model.belvidex_classregistration.Fields.statuscode,
+            registrationQuery.AppendFilter(Belvidex.Components.Crm.BusinessObjects.Education.Model.belvidex_classregistration.Fields.statuscode,
                 InactiveStatusCode,
                 ConditionOperator.NotEqual);
 
-            var HasClassLinkWrapper = new LinkWrapper(Belvidex.Components.Crm.BusinessObjects.Education.Model.belvidex_classregistration.EntityLogicalName,
+            var classLinkWrapper = new LinkWrapper(Belvidex.Components.Crm.BusinessObjects.Education.Model.belvidex_classregistration.EntityLogicalName,
                 Belvidex.Components.Crm.BusinessObjects.Education.Model.belvidex_classregistration.Fields.belvidex_classid, Belvidex.Components.Brileren.BusinessObjects.Education.Model.belvidex_class.EntityLogicalName,
                 Belvidex.Components.Brileren.BusinessObjects.Education.Model.belvidex_class.Fields.belvidex_classId);
 
-            HasClassLinkWrapper.AppendFilter(Belvidex.Components.Brileren.BusinessObjects.Education.Model.belvidex_class.Fields.brileren_classnumber, activityId);
-            testCertQuery.AppendLink(HasClassLinkWrapper);
+            classLinkWrapper.AppendFilter(Belvidex.Components.Brileren.BusinessObjects.Education.Model.belvidex_class.Fields.brileren_classnumber, activityId);
+            registrationQuery.AppendLink(classLinkWrapper);
 
-            var registrationObj = testCertQuery.ExecuteFirstOrNull<ClassRegistrationBusinessObject>();
+            var registrationObj = registrationQuery.ExecuteFirstOrNull<ClassRegistrationBusinessObject>();
 
             if (registrationObj == null)
             {
