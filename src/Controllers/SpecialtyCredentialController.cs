@@ -29,21 +29,21 @@ namespace Belvidex.Applications.Brileren.Api.Controllers
       try
       {
         // Microcredentials from SSDA Data are linked to contactId (the SSO unique id)
-        QueryWrapper microcredential = new QueryWrapper(MicrocredentialBusinessObject.EntityLogicalName, DataRequestExecutionOption.None);
-        microcredential.AppendFilter("statuscode", 1);
+        QueryWrapper microcredentialQuery = new QueryWrapper(MicrocredentialBusinessObject.EntityLogicalName, DataRequestExecutionOption.None);
+        microcredentialQuery.AppendFilter("statuscode", 1);
 
         if (apiId.Context == AuthorizationHelper.TokenContext.User)
         {
-          microcredential.AppendFilter("brileren_contact", contactId);
+          microcredentialQuery.AppendFilter("brileren_contact", contactId);
         }
         else
         {
           LinkWrapper contactLookup = new LinkWrapper("brileren_microcredential", "brileren_contact", "contact", "contactid");
           contactLookup.AppendFilter("brileren_ssouid", contactId);
-          microcredential.AppendLink(contactLookup);          
+          microcredentialQuery.AppendLink(contactLookup);          
         }
 
-        MicrocredentialBusinessObject[] microcredentials = microcredential.Execute<MicrocredentialBusinessObject>();
+        MicrocredentialBusinessObject[] microcredentials = microcredentialQuery.Execute<MicrocredentialBusinessObject>();
 
         return microcredentials.Select(x => new SpecialtyCredentalInformation(x)).ToArray();
       }
@@ -129,22 +129,22 @@ namespace Belvidex.Applications.Brileren.Api.Controllers
           return result;
         }
 
-        QueryWrapper microcredential = new QueryWrapper(MicrocredentialBusinessObject.EntityLogicalName, DataRequestExecutionOption.None);
-        microcredential.AppendFilter("statuscode", 1);
-        microcredential.AppendFilter("brileren_microcredentialtype", microcredentialTypeBO.Id);
+        QueryWrapper microcredentialQuery = new QueryWrapper(MicrocredentialBusinessObject.EntityLogicalName, DataRequestExecutionOption.None);
+        microcredentialQuery.AppendFilter("statuscode", 1);
+        microcredentialQuery.AppendFilter("brileren_microcredentialtype", microcredentialTypeBO.Id);
         if (apiId.Context == AuthorizationHelper.TokenContext.User)
         {
-          microcredential.AppendFilter("brileren_contact", contactId);
+          microcredentialQuery.AppendFilter("brileren_contact", contactId);
         }
         else
         {
           LinkWrapper contactLookup = new LinkWrapper("brileren_microcredential", "brileren_contact", "contact", "contactid");
           contactLookup.AppendFilter("contactid", contactId);
-          microcredential.AppendLink(contactLookup);
+          microcredentialQuery.AppendLink(contactLookup);
         }
-        microcredential.AppendOrder("brileren_enddate", OrderType.Descending);
+        microcredentialQuery.AppendOrder("brileren_enddate", OrderType.Descending);
         
-        MicrocredentialBusinessObject microcredentialBO = microcredential.ExecuteFirstOrNull<MicrocredentialBusinessObject>();
+        MicrocredentialBusinessObject microcredentialBO = microcredentialQuery.ExecuteFirstOrNull<MicrocredentialBusinessObject>();
         
         if (microcredentialBO == null)
         {
@@ -180,11 +180,11 @@ namespace Belvidex.Applications.Brileren.Api.Controllers
 
     private Guid RetrieveContactIdFromSsouid(string ssouid)
     {
-      QueryWrapper contact = new QueryWrapper("contact", DataRequestExecutionOption.None);
-      contact.AppendFilter("brileren_ssouid", ssouid);
-      ContactBusinessObject ssouidContact = contact.ExecuteFirstOrNull<ContactBusinessObject>();
+      QueryWrapper query = new QueryWrapper("contact", DataRequestExecutionOption.None);
+      query.AppendFilter("brileren_ssouid", ssouid);
+      ContactBusinessObject contact = query.ExecuteFirstOrNull<ContactBusinessObject>();
 
-      return ssouidContact?.contactid.Value ?? Guid.Empty;
+      return contact?.contactid.Value ?? Guid.Empty;
     }
   }
 }
