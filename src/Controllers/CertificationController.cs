@@ -51,9 +51,7 @@ namespace Belvidex.Applications.Brileren.Api.Controllers
                 {
                     var certType = DynamicEntityBusinessObject.Create<CertificationTypeBusinessObject>(mostRecentCert.belvidex_certificationtypeid.Value);
 
-                    var certInfo = BuildCertInfo(mostRecentCert, certType);
-
-                    return certInfo;
+                    return BuildCertInfo(mostRecentCert, certType);
                 }
 
             }
@@ -95,7 +93,7 @@ namespace Belvidex.Applications.Brileren.Api.Controllers
             if (certType.brileren_maximuminstructorledpdcs != null && mostRecentCert.brileren_advanceyoureducationinstructorled != null)
             {
                 educationInstructorLed =
-                    Math.Min((decimal) certType.brileren_maximuminstructorledpdcs.Value,
+                    Math.Min(certType.brileren_maximuminstructorledpdcs.Value,
                         mostRecentCert.brileren_advanceyoureducationinstructorled.Value);
             }
 
@@ -114,7 +112,7 @@ namespace Belvidex.Applications.Brileren.Api.Controllers
             if (certType.brileren_maximumselfdirectedpdcs != null && mostRecentCert.brileren_advanceyoureducationselfdirected != null)
             {
                 selfDirected =
-                    Math.Min((decimal)certType.brileren_maximumselfdirectedpdcs.Value,
+                    Math.Min(certType.brileren_maximumselfdirectedpdcs.Value,
                         mostRecentCert.brileren_advanceyoureducationselfdirected.Value);
             }
 
@@ -132,7 +130,7 @@ namespace Belvidex.Applications.Brileren.Api.Controllers
             if (certType.brileren_maximumorganizationallowedce != null && mostRecentCert.brileren_advanceyourorganization != null)
             {
                 advanceYourOrg =
-                    Math.Min((decimal)certType.brileren_maximumorganizationallowedce.Value,
+                    Math.Min(certType.brileren_maximumorganizationallowedce.Value,
                         mostRecentCert.brileren_advanceyourorganization.Value);
             }
 
@@ -150,7 +148,7 @@ namespace Belvidex.Applications.Brileren.Api.Controllers
             if (certType.brileren_maximumprofessionallowedce != null && mostRecentCert.brileren_advanceyourprofession != null)
             {
                 advanceYourProfession =
-                    Math.Min((decimal)certType.brileren_maximumprofessionallowedce.Value,
+                    Math.Min(certType.brileren_maximumprofessionallowedce.Value,
                         mostRecentCert.brileren_advanceyourprofession.Value);
             }
 

@@ -88,8 +88,7 @@ namespace Belvidex.Applications.Brileren.Api.Controllers
                     dict[key] = formData[key];
                 }
                 var dataCollection = new FormDataCollection(dict);
-                var info = dataCollection.ReadAs<ContactInformation>();
-                return info;
+                return dataCollection.ReadAs<ContactInformation>();
             }
             catch
             {

@@ -18,13 +18,11 @@ namespace Belvidex.Applications.Brileren.Api.Controllers
 
   public class LoginController : ApiController
     {
-      // POST /api/login
+      // POST api/v1.0/login
       [HttpPost]
       public string AuthenticateUser()
         {
-        bool isFormData = this.Request.Content.IsFormData();
-        Task<System.Collections.Specialized.NameValueCollection> task = this.Request.Content.ReadAsFormDataAsync();
-        System.Collections.Specialized.NameValueCollection data = task.Result;
+        System.Collections.Specialized.NameValueCollection data = this.Request.Content.ReadAsFormDataAsync().Result;
 
         string username = string.Empty;
         if (data.AllKeys.Contains("username"))
@@ -191,14 +189,11 @@ namespace Belvidex.Applications.Brileren.Api.Controllers
 
       private bool isUserNameLocked(string username)
         {
-        bool locked = false;
         QueryWrapper query = new QueryWrapper("contact", DataRequestExecutionOption.None);
         query.AppendFilter("emailaddress2", username);
         query.AppendFilter("brileren_contactlocked", Convert.ToBoolean(1));
 
-        locked = query.ExecuteExists();
-
-        return locked;
+        return query.ExecuteExists();
         }
     }
 }

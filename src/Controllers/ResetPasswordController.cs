@@ -8,8 +8,6 @@ using System.Web.Http;
 using System.Web.Security;
 using Belvidex.Applications.Brileren.Api.Model;
 using Belvidex.Components.Crm.BusinessObjects;
-using Belvidex.Components.Crm.BusinessObjects.Administration;
-using Belvidex.Components.Crm.BusinessObjects.Administration.Model;
 using Belvidex.Components.Crm.BusinessObjects.ContentManagement;
 using Belvidex.Components.Crm.Web.Authentication;
 using Belvidex.Components.Brileren.BusinessObjects.Administration;
@@ -38,9 +36,9 @@ namespace Belvidex.Applications.Brileren.Api.Controllers
                 }
 
                 String randomPassword = GenerateRandomPassword();
-                String portalUrl = ((belvidex_settings)DefaultSettingsBusinessObject.Current).belvidex_portalurl;
-                String encryptedUserId = ((SettingsBusinessObject)DefaultSettingsBusinessObject.Current).Encrypt(user.UserEntity.Id.ToString());
-                String encryptedPassword = ((SettingsBusinessObject)DefaultSettingsBusinessObject.Current).Encrypt(randomPassword);
+                String portalUrl = DefaultSettingsBusinessObject.Current.belvidex_portalurl;
+                String encryptedUserId = DefaultSettingsBusinessObject.Current.Encrypt(user.UserEntity.Id.ToString());
+                String encryptedPassword = DefaultSettingsBusinessObject.Current.Encrypt(randomPassword);
                 portalUrl += "/Profile/PasswordReset/PasswordReset.aspx?id=" + HttpUtility.UrlEncode(encryptedUserId) + "&temp=" + HttpUtility.UrlEncode(encryptedPassword);
 
                 user.UserEntity.SetPropertyValue("belvidex_password", randomPassword);

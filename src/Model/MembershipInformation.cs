@@ -58,7 +58,7 @@ namespace Belvidex.Applications.Brileren.Api.Model
             foreach (string r in roles)
             {
                 var role = AuthorizationCache.Current.RetrieveUserRole(r);
-                if (role.belvidex_type != null && ((int)role.belvidex_type.Value) == ((int)type))
+                if (role.belvidex_type != null && role.belvidex_type.Value == (int)type)
                 {
                     returnValue.Add(new MembershipRole() 
                     { 

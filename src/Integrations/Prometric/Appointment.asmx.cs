@@ -43,8 +43,7 @@ namespace Belvidex.Applications.Brileren.Api.Prometric
 
                 using (StringReader stringReader = new StringReader(transaction))
                 {
-                    var retVal = serializer.Deserialize(stringReader);
-                    appointmentTransaction = (appointmentTransaction)retVal;
+                    appointmentTransaction = (appointmentTransaction)serializer.Deserialize(stringReader);
                 }
 
                 // return the results of the transaction processing 
@@ -193,9 +192,9 @@ namespace Belvidex.Applications.Brileren.Api.Prometric
             {
                 var eligibilityId = projectedAppointment.eligibilityCode;
                 Trace.Current.LogMessage("Eligibility Code: " + projectedAppointment.eligibilityCode);
-                var testApplicationquery = new QueryWrapper("belvidex_testapplication", DataRequestExecutionOption.Default);
-                testApplicationquery.AppendFilter("belvidex_applicationnumber", eligibilityId);
-                var testApplication = testApplicationquery.ExecuteFirstOrNull<TestApplicationBusinessObject>();
+                var testApplicationQuery = new QueryWrapper("belvidex_testapplication", DataRequestExecutionOption.Default);
+                testApplicationQuery.AppendFilter("belvidex_applicationnumber", eligibilityId);
+                var testApplication = testApplicationQuery.ExecuteFirstOrNull<TestApplicationBusinessObject>();
 
                 if (testApplication == null)
                 {
@@ -217,7 +216,7 @@ namespace Belvidex.Applications.Brileren.Api.Prometric
                     case appointmentTypeTransactionType.SCHEDULED:
                         if(projectedAppointment.appointmentDateTimeStart != DateTime.MinValue)
                         {
-                            testApplication.brileren_examscheduleddate = new DateTimeAttribute((object)projectedAppointment.appointmentDateTimeStart, (AttributeMetadata)null);
+                            testApplication.brileren_examscheduleddate = new DateTimeAttribute(projectedAppointment.appointmentDateTimeStart, (AttributeMetadata)null);
                             aggregateMessages.Add($"Appointment start date updated for {eligibilityId}.");
                             Trace.Current.LogMessage("Appointment date: " + projectedAppointment.appointmentDateTimeStart.ToShortDateString());
                         }
