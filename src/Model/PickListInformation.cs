@@ -26,7 +26,6 @@ namespace Belvidex.Applications.Brileren.Api.Model
             pageIndex += 1;
             try
             {
-                var concreteBusinessObject = BusinessObjectFactory.RetrieveConcreteBusinessObjectFamilyType(typeof(DynamicEntityBusinessObject), entityName, new Type[0]);
                 var query = new QueryWrapper(entityName);
                 query.AppendFilter("statecode", "Active");
                 query.PageNumber = pageIndex;
