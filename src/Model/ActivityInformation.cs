@@ -49,8 +49,6 @@ namespace Belvidex.Applications.Brileren.Api.Model
             var instance = ClassBusinessObject.Create<ClassBusinessObject>(info.EventId);
             var addInfo = (Shared.Education.ClassInformation)info;
 
-            var locationLookup = instance != null && instance.belvidex_locationid != null ? ClassLocationBusinessObject.Create<ClassLocationBusinessObject>(instance.belvidex_locationid.Value) : null;
-
             ActivityId = instance?.brileren_classnumber_displayvalue;
             ActivityName = instance?.belvidex_name_displayvalue;
             StartDate = instance?.belvidex_classbegindate.Value ?? DateTime.MinValue;
